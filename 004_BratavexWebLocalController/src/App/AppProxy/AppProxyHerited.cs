@@ -1,0 +1,6 @@
+namespace Bratavex.WebLocal.Controller.App.AppProxy
+{
+    public class AppProxyHerited : Proxy
+    {
+    }
+}
