@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
@@ -11,7 +13,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using Bratavex.WebLocal.Tools;
 using Bratavex.WebLocal.Controller.App.AppProxy;
 using Bratavex.WebLocal.Controller.API.Contract;
-using Net40Utils.Extensions;
 
 namespace Bratavex.WebLocal.Controller.App
 {
@@ -140,10 +141,15 @@ namespace Bratavex.WebLocal.Controller.App
                     return;
                 }
 
-                diProxy.Instance.Start(Key.AppName, Manager.controller.Scheme, Manager.controller.Port, AbsPath);
-                Uri = new UriBuilder(Manager.controller.Scheme, "localhost", Manager.controller.Port, AbsPath).Uri;
+                // Each app's domain listens on a free local port of its own: a port is held by one domain.
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                diProxy.Instance.Start(Key.AppName, Manager.controller.Scheme, Port, AbsPath);
+                Uri = new UriBuilder(Manager.controller.Scheme, "localhost", Port, AbsPath).Uri;
                 ListMethod = appMethodArray.Select(x => new API.Contract.AppInfos.Method() { Name = x.Name, InputParameters = x.InputParameters }).ToArray();
-                UriEvent = new UriBuilder(Manager.controller.Scheme, "localhost", Manager.controller.Port, AbsPath + "/e-v-e-n-t").Uri;
+                UriEvent = new UriBuilder(Manager.controller.Scheme, "localhost", Port, AbsPath + "/e-v-e-n-t").Uri;
                 AppLifetime = appLifeTime == 0 ? DefaultAppLifetime : appLifeTime;
             }
             public void Stop()

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using System.Collections.Concurrent;
 
 using Bratavex.WebLocal.Tools;
-using Net40Utils.Extensions;
+using CallerContext = Bratavex.WebLocal.Tools.CallerContext;
 
 namespace Bratavex.WebLocal.Controller.App
 {
@@ -81,7 +81,7 @@ namespace Bratavex.WebLocal.Controller.App
             {
                 Clean();
 
-                var process = lUserProcess.Find(x => x.SessionId == SessionId);
+                var process = lUserProcess.Find(x => Tools.CurrentProcess.GetSessionId(x.Id) == SessionId);
                 ProcessId = process != null ? process.Id : 0;
                 return ProcessId > 0;
             }
@@ -92,7 +92,7 @@ namespace Bratavex.WebLocal.Controller.App
             {
                 Clean();
 
-                Process process = lUserProcess.Find(x => x.SessionId == rch.BrowserSessionId);
+                Process process = lUserProcess.Find(x => Tools.CurrentProcess.GetSessionId(x.Id) == rch.BrowserSessionId);
                 if (process != null)
                     return process.Id;
 

@@ -47,7 +47,9 @@ namespace Bratavex.WebLocal.Tools.WCF
 	    // request-context inspector last.
 	    lEndpointDefiner.ToList().ForEach(ed =>
 	    {
-		var endpoint = new ServiceEndpoint(ed.ContractDescription, ed.Binding, new EndpointAddress(ed.Uri));
+		// Every endpoint listens at the base address: Mono gives a request under a nested listen
+		// address to that listener alone, whatever the endpoint it is for.
+		var endpoint = new ServiceEndpoint(ed.ContractDescription, ed.Binding, new EndpointAddress(ed.Uri)) { ListenUri = uri };
 		serviceHost.Description.Endpoints.Add(endpoint);
 		if (ed.InvokerLoader != null)
 		    endpoint.Behaviors.Add(ed.InvokerLoader);
@@ -78,6 +80,38 @@ namespace Bratavex.WebLocal.Tools.WCF
 	    public IEndpointBehavior InvokerLoader { get; set; }
 	    public List<IEndpointBehavior> ListAdditionalEndpointBehavior { get; set; }
 	    public Binding Binding { get; set; }
+	}
+
+	/// <summary>
+	/// The service's endpoint at Context.Uri, and when Context.EventContext is set the event
+	/// endpoint at its Uri, which wins over the service's where both addresses match a request.
+	/// The binding and the behaviors given serve both.
+	/// </summary>
+	protected static EndpointDefiner[] DefineEndpoints(Context context, Binding binding, Func<Type, ContractDescription> contract, params IEndpointBehavior[] behaviors)
+	{
+	    Func<ContextBase, IEndpointBehavior, EndpointDefiner> define = (ctx, invoker) => {
+		var ed = new EndpointDefiner { Uri = ctx.Uri, ContractDescription = contract(ctx.ContractType), Binding = binding, InvokerLoader = invoker };
+		ed.ListAdditionalEndpointBehavior.AddRange(behaviors);
+		return ed;
+	    };
+	    var service = define(context, new InvokerProvider(context.Invoke));
+	    if (context.EventContext == null)
+		return new[] { service };
+	    var ev = define(context.EventContext, new InvokerProviderEvent(context.EventContext.Service));
+	    ev.ListAdditionalEndpointBehavior.Add(new EventPriorityBehavior());
+	    return new[] { service, ev };
+	}
+
+	class EventPriorityBehavior : IEndpointBehavior
+	{
+	    public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+	    {
+		endpointDispatcher.FilterPriority++;
+	    }
+
+	    public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters) { }
+	    public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime) { }
+	    public void Validate(ServiceEndpoint endpoint) { }
 	}
 
 	public abstract class ContextBase
@@ -403,21 +437,22 @@ namespace Bratavex.WebLocal.Tools.WCF
 	    void CalcBrowser()
 	    {
 		var SessionId = CurrentProcess.Singleton.SessionId;
-		if (CallerProcess.SessionId == 0 && SessionId > 0) { // Browser -- (Service invocation) --> Controller
+		var CallerSessionId = CurrentProcess.GetSessionId(CallerProcess.Id);
+		if (CallerSessionId == 0 && SessionId > 0) { // Browser -- (Service invocation) --> Controller
 		    this.BrowserSessionId = SessionId;
 		    return;
 		}
-		if (CallerProcess.SessionId > 0 && SessionId == 0) { // Controller <-- (Callback) -- Browser
-		    this.BrowserSessionId = CallerProcess.SessionId;
+		if (CallerSessionId > 0 && SessionId == 0) { // Controller <-- (Callback) -- Browser
+		    this.BrowserSessionId = CallerSessionId;
 		    // BrowserProcess is the same object as CallerProcess, so disposing this helper
 		    // disposes it too.
 		    this.BrowserProcess = CallerProcess;
 		    return;
 		}
-		if (CallerProcess.SessionId > 0 && SessionId > 0) { // Controller ---- Browser
-		    if (CallerProcess.SessionId != SessionId)
+		if (CallerSessionId > 0 && SessionId > 0) { // Controller ---- Browser
+		    if (CallerSessionId != SessionId)
 			throw new Exception("Mismatch SessionId between Browser and Controller");
-		    this.BrowserSessionId = CallerProcess.SessionId;
+		    this.BrowserSessionId = CallerSessionId;
 		    this.BrowserProcess = CallerProcess;
 		    return;
 		}

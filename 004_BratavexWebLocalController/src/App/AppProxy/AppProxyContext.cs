@@ -47,7 +47,7 @@ namespace Bratavex.WebLocal.Controller.App.AppProxy
             }
             caller = new T
             {
-                BrowserSessionId = rc.BrowserProcess.SessionId,
+                BrowserSessionId = rc.BrowserSessionId,
                 ClientInstanceKey = rc.ClientInstanceKey,
                 clientInstanceManager = clientInstanceManager
             };
