@@ -66,7 +66,7 @@ namespace Bratavex.WebLocal.App.Example
             }
             catch (JavascriptException e)
             {
-                return "JavascriptException: " + e.Message;
+                return string.Format("JavascriptException: {0} ({1}:{2})", e.Message, e.Url, e.Line);
             }
             catch (TimeoutException)
             {

@@ -47,9 +47,7 @@ namespace Bratavex.WebLocal.Tools.WCF
 	    // request-context inspector last.
 	    lEndpointDefiner.ToList().ForEach(ed =>
 	    {
-		// Every endpoint listens at the base address: Mono gives a request under a nested listen
-		// address to that listener alone, whatever the endpoint it is for.
-		var endpoint = new ServiceEndpoint(ed.ContractDescription, ed.Binding, new EndpointAddress(ed.Uri)) { ListenUri = uri };
+		var endpoint = new ServiceEndpoint(ed.ContractDescription, ed.Binding, new EndpointAddress(ed.Uri));
 		serviceHost.Description.Endpoints.Add(endpoint);
 		if (ed.InvokerLoader != null)
 		    endpoint.Behaviors.Add(ed.InvokerLoader);
@@ -58,13 +56,24 @@ namespace Bratavex.WebLocal.Tools.WCF
 	    });
 	}
 
+	/// <summary>
+	/// The host of the event service, when there is one. It is a host of its own: Mono serves
+	/// the endpoints of one host one request at a time, and a page's long poll would hold the
+	/// service's calls.
+	/// </summary>
+	protected BaseServiceHost EventHost;
+
 	public void Open()
 	{
 	    serviceHost.Open();
+	    if (EventHost != null)
+		EventHost.Open();
 	}
 
 	public void Close()
 	{
+	    if (EventHost != null)
+		EventHost.Close();
 	    serviceHost.Close();
 	}
 
@@ -80,38 +89,6 @@ namespace Bratavex.WebLocal.Tools.WCF
 	    public IEndpointBehavior InvokerLoader { get; set; }
 	    public List<IEndpointBehavior> ListAdditionalEndpointBehavior { get; set; }
 	    public Binding Binding { get; set; }
-	}
-
-	/// <summary>
-	/// The service's endpoint at Context.Uri, and when Context.EventContext is set the event
-	/// endpoint at its Uri, which wins over the service's where both addresses match a request.
-	/// The binding and the behaviors given serve both.
-	/// </summary>
-	protected static EndpointDefiner[] DefineEndpoints(Context context, Binding binding, Func<Type, ContractDescription> contract, params IEndpointBehavior[] behaviors)
-	{
-	    Func<ContextBase, IEndpointBehavior, EndpointDefiner> define = (ctx, invoker) => {
-		var ed = new EndpointDefiner { Uri = ctx.Uri, ContractDescription = contract(ctx.ContractType), Binding = binding, InvokerLoader = invoker };
-		ed.ListAdditionalEndpointBehavior.AddRange(behaviors);
-		return ed;
-	    };
-	    var service = define(context, new InvokerProvider(context.Invoke));
-	    if (context.EventContext == null)
-		return new[] { service };
-	    var ev = define(context.EventContext, new InvokerProviderEvent(context.EventContext.Service));
-	    ev.ListAdditionalEndpointBehavior.Add(new EventPriorityBehavior());
-	    return new[] { service, ev };
-	}
-
-	class EventPriorityBehavior : IEndpointBehavior
-	{
-	    public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
-	    {
-		endpointDispatcher.FilterPriority++;
-	    }
-
-	    public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters) { }
-	    public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime) { }
-	    public void Validate(ServiceEndpoint endpoint) { }
 	}
 
 	public abstract class ContextBase

@@ -20,7 +20,21 @@ namespace Bratavex.WebLocal.Tools.WCF
     public class JSONServiceHost : BaseServiceHost
     {
         public JSONServiceHost(Context context)
-            : base(context.Service, context.Uri, DefineEndpoints(context, new WebHttpBinding(), CreateContract, new JSONBehavior()))
+            : this(context, new InvokerProvider(context.Invoke))
+        {
+            if (context.EventContext != null)
+                EventHost = new JSONServiceHost(context.EventContext, new InvokerProviderEvent(context.EventContext.Service));
+        }
+
+        JSONServiceHost(ContextBase context, IEndpointBehavior InvokerLoader)
+            : base(context.Service, context.Uri, new EndpointDefiner
+            {
+                Uri = context.Uri,
+                ContractDescription = CreateContract(context.ContractType),
+                Binding = new WebHttpBinding(),
+                InvokerLoader = InvokerLoader,
+                ListAdditionalEndpointBehavior = { new JSONBehavior() }
+            })
         {
         }
 

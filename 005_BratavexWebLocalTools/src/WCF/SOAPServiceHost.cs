@@ -1,4 +1,5 @@
 using System.ServiceModel;
+using System.ServiceModel.Description;
 
 namespace Bratavex.WebLocal.Tools.WCF
 {
@@ -8,7 +9,20 @@ namespace Bratavex.WebLocal.Tools.WCF
     public class SOAPServiceHost : BaseServiceHost
     {
         public SOAPServiceHost(Context context)
-            : base(context.Service, context.Uri, DefineEndpoints(context, new BasicHttpBinding(), ContractDescriptionHelper.Create))
+            : this(context, new InvokerProvider(context.Invoke))
+        {
+            if (context.EventContext != null)
+                EventHost = new SOAPServiceHost(context.EventContext, new InvokerProviderEvent(context.EventContext.Service));
+        }
+
+        SOAPServiceHost(ContextBase context, IEndpointBehavior InvokerLoader)
+            : base(context.Service, context.Uri, new EndpointDefiner
+            {
+                Uri = context.Uri,
+                ContractDescription = ContractDescriptionHelper.Create(context.ContractType),
+                Binding = new BasicHttpBinding(),
+                InvokerLoader = InvokerLoader
+            })
         {
         }
     }
