@@ -55,9 +55,11 @@ namespace Bratavex.WebLocal.Tests
             using (var program = new WebLocal())
             {
                 program.Started();
+                string apps = Path.Combine(program.Dir, "Apps");
+                string[] before = Directory.GetFileSystemEntries(apps);
                 var e = Assert.Throws<WebException>(() => program.Call("AppInstall", new { Name = "evil", Base64Data = WebLocal.Zip("../../evil.dll", new byte[] { 1 }) }));
                 Assert.StartsWith("Invalid entry name in archive", e.Message);
-                Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(program.Dir, "Apps")));
+                Assert.Equal(before, Directory.GetFileSystemEntries(apps));
                 Assert.False(File.Exists(Path.Combine(program.Dir, "evil.dll")));
             }
         }

@@ -46,18 +46,20 @@ namespace Bratavex.WebLocal.Tests
         /// <summary>
         /// Calls the controller until it answers.
         /// </summary>
-        public JToken Started(string Path = "Bratavex.WebLocal/Controller")
+        public JToken Started()
         {
             for (int i = 0; ; i++)
             {
                 try
                 {
-                    return Call("http://localhost:" + Port + "/" + Path, "ControllerGetInfos", new JObject());
+                    JToken infos = Call("ControllerGetInfos", new JObject());
+                    if (infos != null || i == 100)
+                        return infos;
                 }
                 catch (WebException e) when (e.Status != WebExceptionStatus.ProtocolError && i < 100 && !Process.HasExited)
                 {
-                    Thread.Sleep(300);
                 }
+                Thread.Sleep(300);
             }
         }
 
