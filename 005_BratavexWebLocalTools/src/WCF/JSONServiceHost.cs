@@ -73,7 +73,7 @@ namespace Bratavex.WebLocal.Tools.WCF
 
             /// <summary>
             /// Mono's dispatcher hands the error handlers only an exception that the invoker throws
-            /// as a TargetInvocationException; any other one ends the request with no reply.
+            /// as a TargetInvocationException; any other one ends the request with an empty reply.
             /// </summary>
             void IOperationBehavior.ApplyDispatchBehavior(OperationDescription operationDescription, DispatchOperation dispatchOperation)
             {
