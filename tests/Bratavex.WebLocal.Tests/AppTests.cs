@@ -112,9 +112,10 @@ namespace Bratavex.WebLocal.Tests
                 Assert.Throws<WebException>(() => WebLocal.Call(uri, "Add", new { A = 1, B = 1 }, null, 5000));
                 Assert.Equal(1, (int)program.Call("AppGetInfos", new { Name = "stopped" })["Status"]);
 
-                Start(program, "removed");
-                Assert.Equal(0, (int)program.Call("AppUninstall", new { Name = "removed" })["Status"]);
-                Assert.False(Directory.Exists(Path.Combine(program.Dir, "Apps", "removed")));
+                // Installed as given, used under either case.
+                Assert.Equal(3, (int)Start(program, "MyNote")["Status"]);
+                Assert.Equal(0, (int)program.Call("AppUninstall", new { Name = "mynote" })["Status"]);
+                Assert.Equal(new[] { "stopped" }, Directory.GetDirectories(Path.Combine(program.Dir, "Apps")).Select(Path.GetFileName));
             }
         }
 

@@ -230,7 +230,7 @@ namespace Bratavex.WebLocal.Controller.App
 
         string GetAppPath(string AppName)
         {
-            string AppPath = Path.Combine(AppDir, AppName);
+            string AppPath = Path.Combine(AppDir, AppName.ToLowerInvariant());
             if ( ! IsInsideDirectory(AppDir, AppPath))
                 throw new ArgumentException("Invalid AppName");
             return AppPath;
