@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Net;
+using System.ServiceModel;
+using Bratavex.WebLocal.Controller.API.Contract;
+using Bratavex.WebLocal.Tools.WCF;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -32,11 +36,18 @@ namespace Bratavex.WebLocal.Tests
                 {
                     program.Call("ControllerReload", new JObject());
                 }
-                catch (WebException)
+                catch (Exception e) when (e is WebException || e is JsonReaderException)
                 {
-                    // The controller may close before its reply is out.
+                    // The controller may close before its reply is out; Mono's listener then
+                    // cuts the reply off or appends an empty one of its own.
                 }
+                // The old controller may still answer while it closes.
                 JToken reloaded = program.Started();
+                for (int i = 0; i < 50 && (DateTime)reloaded["DateStart"] <= started; i++)
+                {
+                    System.Threading.Thread.Sleep(300);
+                    reloaded = program.Started();
+                }
                 Assert.True((DateTime)reloaded["DateStart"] > started);
                 Assert.False(program.Process.HasExited);
             }
@@ -52,7 +63,7 @@ namespace Bratavex.WebLocal.Tests
                 {
                     program.Call("ControllerQuit", new JObject());
                 }
-                catch (WebException)
+                catch (Exception e) when (e is WebException || e is JsonReaderException)
                 {
                 }
                 Assert.True(program.Process.WaitForExit(30000));
@@ -60,37 +71,31 @@ namespace Bratavex.WebLocal.Tests
         }
 
         [Fact]
-        public void ServiceUserMode_OpensItsSOAPHost()
+        public void ServiceUserMode_AnswersTheProgramsOwnSOAPClient()
         {
             using (var program = new WebLocal("/ServiceUserMode"))
             {
-                string path = "Bratavex.WebLocal/ControllerUserMode/ProcessId" + program.Process.Id + "/";
-                for (int i = 0; i < 100 && !program.Process.HasExited; i++)
+                // UserModeController's client, at the address it builds.
+                var uri = new Uri("http://localhost:" + program.Port + "/" + string.Format(Controller.Controller.PathControllerUserModeFormat, program.Process.Id) + "/");
+                var service = SOAPChannelFactory.CreateChannel<IService>(uri);
+                ControllerInfos infos = null;
+                for (int i = 0; infos == null; i++)
                 {
-                    var request = (HttpWebRequest)WebRequest.Create("http://localhost:" + program.Port + "/" + path);
-                    request.Method = "POST";
-                    request.ContentType = "text/xml";
-                    request.Headers["SOAPAction"] = "\"http://vendor.example/Bratavex.WebLocal/IService/ControllerGetInfos\"";
                     try
                     {
-                        using (var stream = request.GetRequestStream())
-                        using (var writer = new StreamWriter(stream))
-                            writer.Write("<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><ControllerGetInfos xmlns=\"http://vendor.example/Bratavex.WebLocal/\"/></s:Body></s:Envelope>");
-                        request.GetResponse().Close();
-                        return;
+                        infos = service.ControllerGetInfos();
                     }
-                    catch (WebException e) when (e.Response != null)
-                    {
-                        // A SOAP fault is an answer of the host (Mono's SOAP dispatch: README).
-                        Assert.Contains("xml", e.Response.ContentType);
-                        return;
-                    }
-                    catch (WebException)
+                    catch (EndpointNotFoundException) when (i < 100 && !program.Process.HasExited)
                     {
                         System.Threading.Thread.Sleep(300);
                     }
                 }
-                Assert.Fail("the SOAP host did not answer");
+                Assert.Equal("1.0.0.0", infos.ServiceVersion);
+
+                Assert.Equal(AppStatus.Installed, service.AppInstall("user", WebLocal.ExampleApp()).Status);
+                AppInfos started = service.AppStart("user");
+                Assert.Equal(AppStatus.Installed | AppStatus.Running, started.Status);
+                Assert.Equal(42, (int)WebLocal.Call(started.Uri.ToString(), "Add", new { A = 40, B = 2 }));
             }
         }
     }

@@ -113,9 +113,21 @@ namespace Bratavex.WebLocal.Tools.WCF
                 // Adds the DataContractSerializer formatter that an attribute-built description
                 // would otherwise supply.
                 operation.Behaviors.Add(new DataContractSerializerOperationBehavior(operation));
+                // Mono's dispatcher takes a message as the request, and its client runtime takes an
+                // operation, only when these internal flags are set, which only its attribute-based
+                // generator does. .NET Framework has neither property.
+                SetInternalFlag(operation, "InOrdinalContract");
+                SetInternalFlag(operation.Messages[0], "IsRequest");
                 contract.Operations.Add(operation);
             }
             return contract;
+        }
+
+        static void SetInternalFlag(object description, string name)
+        {
+            var property = description.GetType().GetProperty(name, BindingFlags.NonPublic | BindingFlags.Instance);
+            if (property != null)
+                property.SetValue(description, true, null);
         }
     }
 }
