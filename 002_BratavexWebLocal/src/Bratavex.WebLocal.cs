@@ -185,7 +185,7 @@ namespace Bratavex.WebLocal.Service
 
         public override void Install(IDictionary stateSaver)
         {
-            _serviceInstaller.ServiceName = _serviceInstaller.DisplayName = Context.Parameters["servicename"] ?? "Bratavex.WebLocal.Service";
+            _serviceInstaller.ServiceName = _serviceInstaller.DisplayName = string.IsNullOrEmpty(Context.Parameters["servicename"]) ? "Bratavex.WebLocal.Service" : Context.Parameters["servicename"];
             // The registered command line reruns this executable with /service, so Main takes the
             // Service branch, e.g. "C:\app\x.exe" /service /servicename=Foo. The quotes keep a
             // path with spaces intact.
@@ -198,7 +198,7 @@ namespace Bratavex.WebLocal.Service
         {
             // This must resolve the same name as Install, or a different service would be
             // targeted.
-            _serviceInstaller.ServiceName = _serviceInstaller.DisplayName = Context.Parameters["servicename"] ?? "Bratavex.WebLocal.Service";
+            _serviceInstaller.ServiceName = _serviceInstaller.DisplayName = string.IsNullOrEmpty(Context.Parameters["servicename"]) ? "Bratavex.WebLocal.Service" : Context.Parameters["servicename"];
             base.Uninstall(savedState);
         }
     }

@@ -106,10 +106,12 @@ namespace Net40Utils.FTP
                     byte[] data = new byte[fs.Length];
                     fs.Read(data, 0, data.Length);
 
-                    Stream streamToWrite = request.GetRequestStream();
-                    streamToWrite.Write(data, 0, data.Length);
-                    streamToWrite.Flush();
-                    streamToWrite.Close();
+                    using (Stream streamToWrite = request.GetRequestStream())
+                    {
+                        streamToWrite.Write(data, 0, data.Length);
+                        streamToWrite.Flush();
+                        streamToWrite.Close();
+                    }
                 }
             }
             catch (Exception ex)
@@ -125,7 +127,9 @@ namespace Net40Utils.FTP
             {
                 FtpWebRequest request = this.GetRequest(WebRequestMethods.Ftp.DeleteFile, string.Format("/{0}", filename));
 
-                FtpWebResponse response = (FtpWebResponse)request.GetResponse();
+                using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
+                {
+                }
             }
             catch (Exception ex)
             {

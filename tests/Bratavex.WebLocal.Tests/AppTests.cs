@@ -40,6 +40,8 @@ namespace Bratavex.WebLocal.Tests
                 Assert.Equal(new[] { "Add(A,B)", "Ask(Question)", "Caller(AliveTimeout)", "RunAsCaller(FileName,CommandLine)", "Versions()" },
                              started["ListMethod"].Select(m => m["Name"] + "(" + string.Join(",", m["InputParameters"]) + ")"));
                 Assert.Equal(started.ToString(), program.Call("AppGetInfos", new { Name = "started" }).ToString());
+                // Started again, the running app answers as it is, in its one domain.
+                Assert.Equal(started.ToString(), program.Call("AppStart", new { Name = "started" }).ToString());
             }
         }
 
@@ -157,6 +159,7 @@ namespace Bratavex.WebLocal.Tests
                     string name = "rule" + i;
                     program.Call("AppInstall", new { Name = name, Base64Data = WebLocal.Zip(name + ".dll", Compile(cases[i].Item1)) });
                     Assert.Equal(cases[i].Item2, Assert.Throws<WebException>(() => program.Call("AppStart", new { Name = name })).Message);
+                    Assert.Equal(1, (int)program.Call("AppGetInfos", new { Name = name })["Status"]);
                 }
                 Assert.NotNull(program.Call("ControllerGetInfos", new JObject()));
             }

@@ -106,12 +106,16 @@ namespace Bratavex.WebLocal.Controller.App
                 Uri = infos.Uri;
                 ListMethod = infos.ListMethod;
                 UriEvent = infos.UriEvent;
-                AppLifetime = infos.AppLifetime != null ? AppLifetime : 0;
+                AppLifetime = infos.AppLifetime != null ? infos.AppLifetime.Value : 0;
             }
 
             public void Start(Tools.WCF.BaseServiceHost.RequestContextHelper rch)
             {
                 if ( ! Manager.IsInstalled(Key.AppName))
+                    return;
+
+                // A running app keeps its domain: a second one would be left running unstopped.
+                if (IsRunning)
                     return;
 
                 if (UserMode)
@@ -128,10 +132,20 @@ namespace Bratavex.WebLocal.Controller.App
                 int appLifeTime;
 
                 string AbsPath = string.Format(Controller.PathApp, Guid.NewGuid().ToString());
-                diProxy.Instance.LoadInterfaceAssembly(Path.GetFileName(typeof(Bratavex.WebLocal.App.Interface.AppInterface).Assembly.Location), 
-                                                       Path.GetDirectoryName(typeof(AppManager).Assembly.Location), 
-                                                       Manager.GetAppPath(Key.AppName));
-                diProxy.Instance.Init(Key.AppName, Manager.GetAppPath(Key.AppName), out appMethodArray, out appLifeTime);
+                // A domain whose app fails to load is unloaded, so the app is not reported as running.
+                try
+                {
+                    diProxy.Instance.LoadInterfaceAssembly(Path.GetFileName(typeof(Bratavex.WebLocal.App.Interface.AppInterface).Assembly.Location), 
+                                                           Path.GetDirectoryName(typeof(AppManager).Assembly.Location), 
+                                                           Manager.GetAppPath(Key.AppName));
+                    diProxy.Instance.Init(Key.AppName, Manager.GetAppPath(Key.AppName), out appMethodArray, out appLifeTime);
+                }
+                catch
+                {
+                    diProxy.Dispose();
+                    diProxy = null;
+                    throw;
+                }
                 if (diProxy.Instance.ForceUserMode)
                 {
                     diProxy.Dispose();
@@ -221,8 +235,9 @@ namespace Bratavex.WebLocal.Controller.App
             {
                 App app;
                 AppKey appKey = new AppKey(AppName, BrowserSessionId);
-                if ( ! dApp.TryGetValue(appKey, out app))
-                    dApp.Add(appKey, app = App.Create(appKey, this));
+                lock (dApp)
+                    if ( ! dApp.TryGetValue(appKey, out app))
+                        dApp.Add(appKey, app = App.Create(appKey, this));
 
                 return app;
             }
@@ -301,7 +316,10 @@ namespace Bratavex.WebLocal.Controller.App
         public void UnInstall(string AppName, int CallerSessionId)
         {
             List<AppKey> lKeyToRemove = new List<AppKey>();
-            dApp.ToList().FindAll(kvp => kvp.Key.SameAppName(AppName)).ForEach(kvp =>
+            List<KeyValuePair<AppKey, App>> lApp;
+            lock (dApp)
+                lApp = dApp.ToList();
+            lApp.FindAll(kvp => kvp.Key.SameAppName(AppName)).ForEach(kvp =>
             {
                 if (kvp.Key.SessionId != CallerSessionId && kvp.Value.GetInfos().Status.HasFlag(AppStatus.Running))
                     throw new Exception("App in use in session " + kvp.Key.SessionId);
@@ -314,17 +332,23 @@ namespace Bratavex.WebLocal.Controller.App
             if (Directory.Exists(AppPath))
                 Directory.Delete(AppPath, true);
 
-            lKeyToRemove.ForEach(key => dApp.Remove(key));
+            lock (dApp)
+                lKeyToRemove.ForEach(key => dApp.Remove(key));
         }
 
         void CheckTimeLimit()
         {
-            dApp.Values.ToList().ForEach(app => app.CheckTimeLimit());
+            List<App> lApp;
+            lock (dApp)
+                lApp = dApp.Values.ToList();
+            lApp.ForEach(app => app.CheckTimeLimit());
 
             // Hack user mode controler
             if (controller.CanQuit && CurrentProcess.Singleton.SessionId > 0)
             {
-                if (dApp.Values.ToList().Exists(x => x.GetInfos().Status.HasFlag(AppStatus.Running)))
+                lock (dApp)
+                    lApp = dApp.Values.ToList();
+                if (lApp.Exists(x => x.GetInfos().Status.HasFlag(AppStatus.Running)))
                     NbCyclesWithoutRunningApp = 0;
                 else
                     NbCyclesWithoutRunningApp++;
@@ -340,7 +364,8 @@ namespace Bratavex.WebLocal.Controller.App
         public void Dispose()
         {
             timer.Dispose();
-            dApp.Values.ToList().ForEach(app => app.Stop());
+            lock (dApp)
+                dApp.Values.ToList().ForEach(app => app.Stop());
             userModeController.Dispose();
         }
     }

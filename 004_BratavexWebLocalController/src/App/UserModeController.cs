@@ -72,7 +72,7 @@ namespace Bratavex.WebLocal.Controller.App
                     try { p.Kill(); } catch { }
                     return true;
                 });
-                return lUserProcess;
+                return new List<Process>(lUserProcess);
             }
         }
         bool TryGetExistingUserModeProcessId(int SessionId, out int ProcessId)
@@ -113,7 +113,10 @@ namespace Bratavex.WebLocal.Controller.App
                         }
 
                     if ( ! IsValidProcess(process))
+                    {
+                        try { process.Kill(); } catch { }
                         throw new Exception("Created usermode process not responding");
+                    }
 
                     lUserProcess.Add(process);
                 }

@@ -484,9 +484,11 @@ namespace Bratavex.WebLocal.Tools.WCF
 
 		var e = request.Properties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
 
-		request.Properties.Add(RequestContextHelperKey, RequestContextHelper.From(e, hp.Headers));
+		var context = RequestContextHelper.From(e, hp.Headers);
+		request.Properties.Add(RequestContextHelperKey, context);
 
-		return null;
+		// The context comes back to BeforeSendReply, which disposes it.
+		return context;
 	    }
 
 	    void IDispatchMessageInspector.BeforeSendReply(ref Message reply, object correlationState)

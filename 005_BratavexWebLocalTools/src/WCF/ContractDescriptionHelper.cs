@@ -51,7 +51,7 @@ namespace Bratavex.WebLocal.Tools.WCF
 
             public string ResponsePath
             {
-                get { return MessagePath + ResponseName + "Response"; }
+                get { return MessagePath + ResponseName; }
             }
 
             public string ResultName

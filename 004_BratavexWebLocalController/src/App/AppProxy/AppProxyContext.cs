@@ -146,7 +146,9 @@ namespace Bratavex.WebLocal.Controller.App.AppProxy
         {
             applicationContext = new ApplicationContext();
             // Windows Forms needs its own thread with a message loop. The control created on that
-            // thread gives Invoke a target that runs on it.
+            // thread gives Invoke a target that runs on it. The constructor returns once the loop
+            // runs, so Invoke has its control and Dispose ends the context that runs.
+            var started = new System.Threading.ManualResetEvent(false);
             new System.Threading.Thread(() =>
                 {
                     // Persist UI threads after an unhandled exception occurs
@@ -156,9 +158,12 @@ namespace Bratavex.WebLocal.Controller.App.AppProxy
 
                     control = new Control();
                     control.CreateControl();
+                    control.BeginInvoke(new Action(() => started.Set()));
                     Application.Run(applicationContext = new ApplicationContext());
                     control.Dispose();
                 }).Start();
+            started.WaitOne();
+            started.Close();
         }
 
         /// <summary>

@@ -49,9 +49,12 @@ namespace Bratavex.WebLocal.Controller.App.AppProxy
                 string ClientInstanceKey = BaseServiceHost.RequestContext.ClientInstanceKey;
                 // Create client object if not found
                 Client c;
-                if (dClient.TryGetValue(ClientInstanceKey, out c) == false)
+                lock (dClient)
                 {
-                    dClient.Add(ClientInstanceKey, c = new Client(this, ClientInstanceKey));
+                    if (dClient.TryGetValue(ClientInstanceKey, out c) == false)
+                    {
+                        dClient.Add(ClientInstanceKey, c = new Client(this, ClientInstanceKey));
+                    }
                 }
                 return c;
             }
@@ -72,9 +75,12 @@ namespace Bratavex.WebLocal.Controller.App.AppProxy
                     return null;
                 }
                 Client c;
-                if (dClient.TryGetValue(ClientInstanceKey, out c) == false)
+                lock (dClient)
                 {
-                    return null;
+                    if (dClient.TryGetValue(ClientInstanceKey, out c) == false)
+                    {
+                        return null;
+                    }
                 }
                 return c.GetTransparentProxy();
             }
@@ -83,9 +89,12 @@ namespace Bratavex.WebLocal.Controller.App.AppProxy
             {
                 // Check if client object exists
                 Client c;
-                if (dClient.TryGetValue(ClientInstanceKey, out c) == false)
+                lock (dClient)
                 {
-                    return false;
+                    if (dClient.TryGetValue(ClientInstanceKey, out c) == false)
+                    {
+                        return false;
+                    }
                 }
                 return c.IsAlive(Timeout);
             }
@@ -103,7 +112,12 @@ namespace Bratavex.WebLocal.Controller.App.AppProxy
 
             public void Dispose()
             {
-                dClient.Values.ToList().ForEach(delegate(Client d) {
+                List<Client> lClient;
+                lock (dClient)
+                {
+                    lClient = dClient.Values.ToList();
+                }
+                lClient.ForEach(delegate(Client d) {
                     d.Dispose();
                 });
             }
@@ -175,15 +189,15 @@ namespace Bratavex.WebLocal.Controller.App.AppProxy
                 /// </summary>
                 private object AddCall(Contract.CallObject co)
                 {
-                    lock (listCallObject)
-                    {
-                        listCallObject.Add(co);
-                    }
                     FunctionResults.Item r = functionResults.Create(co.MethodName);
                     if (r != null)
                     {
                         co.FunctionResultUID = r.UID;
                         co.FunctionResultTypeId = r.TypeId;
+                    }
+                    lock (listCallObject)
+                    {
+                        listCallObject.Add(co);
                     }
                     autoResetEvent.Set();
                     if (r == null)
@@ -205,9 +219,12 @@ namespace Bratavex.WebLocal.Controller.App.AppProxy
                         return new Contract.PeekResult() { Recall = false };
                     }
                     // A peek proves the client is alive : release a pending alive check
-                    if (manualResetEventIsAlive != null)
+                    lock (this)
                     {
-                        manualResetEventIsAlive.Set();
+                        if (manualResetEventIsAlive != null)
+                        {
+                            manualResetEventIsAlive.Set();
+                        }
                     }
                     // Waiting for some message
                     List<Contract.CallObject> lco = new List<Contract.CallObject>();
@@ -256,8 +273,11 @@ namespace Bratavex.WebLocal.Controller.App.AppProxy
                     }
                     finally
                     {
-                        manualResetEventIsAlive.Dispose();
-                        manualResetEventIsAlive = null;
+                        lock (this)
+                        {
+                            manualResetEventIsAlive.Dispose();
+                            manualResetEventIsAlive = null;
+                        }
                     }
                 }
 
